@@ -111,7 +111,7 @@ internal static class Fx
         float spread, float v0, float v1, Vector3 gravity, float size, float grow,
         Gradient ramp, bool add, string sheet = null, int cols = 1, int rows = 1,
         float damp = -1, float flat = 0, bool spin = false, float scaleMin = 1, float scaleMax = 1,
-        bool oneShot = true, float fade = -1)
+        bool oneShot = true, float fade = -1, float rand = 0)
     {
         // Size runs from grow to full size over the particle's life. A grow of 0.4 starts at 40%.
         var sizeCurve = new Curve();
@@ -170,6 +170,7 @@ internal static class Fx
             Lifetime = life,
             OneShot = oneShot,
             Explosiveness = explode,
+            Randomness = rand,
             LocalCoords = false,
             ProcessMaterial = mat,
             DrawPass1 = new QuadMesh { Size = new Vector2(size, size), Material = draw },

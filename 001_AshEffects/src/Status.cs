@@ -1,4 +1,9 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using Ascent.Entities;
+using Ascent.Worlds;
+using Godot;
 
 namespace AshEffects;
 
@@ -39,15 +44,15 @@ static class Status
         // A null entity, or one without a map, gets no effect and no entry.
         var map = e?.Map;
         if (map == null) return;
-        var root = Fx.Root(map, e.PositionWorld);
+        var root = Fx.Root(map, e.PositionWorld, 0);
         root.AddChild(Fx.Particles(14, 0.8f, 0f, Vector3.Up, 20f, 0.3f, 0.9f, new Vector3(0f, 0.6f, 0f), 0.95f, 0.6f,
             Fx.Ramp(new Color(1f, 1f, 1f, 1f), new Color(1f, 1f, 1f, 0.9f), new Color(1f, 1f, 1f, 0f)),
-            false, "Flipbooks/Flame_16x4", hf: 16, vf: 4, scale: 0.7f, scaleTo: 1.25f));
+            false, "Flipbooks/Flame_16x4", cols: 16, rows: 4, scaleMin: 0.7f, scaleMax: 1.25f));
         root.AddChild(Fx.Particles(5, 0.6f, 0f, Vector3.Up, 25f, 0.2f, 0.6f, new Vector3(0f, 0.4f, 0f), 0.9f, 0.7f,
             Fx.Ramp(new Color(1f, 0.7f, 0.35f, 0.55f), new Color(1f, 0.45f, 0.15f, 0f)), true, "Sprites/light_01"));
         root.AddChild(Fx.Particles(10, 2.2f, 0f, Vector3.Up, 25f, 0.4f, 1.2f, new Vector3(0f, 0.7f, 0f), 0.9f, 0.4f,
             Fx.Ramp(new Color(0.15f, 0.13f, 0.12f, 0.5f), new Color(0.3f, 0.29f, 0.28f, 0.25f), new Color(0.4f, 0.4f, 0.4f, 0f)),
-            false, "Flipbooks/DiscSmoke_16x4", hf: 16, vf: 4, rand: 0.6f));
+            false, "Flipbooks/DiscSmoke_16x4", cols: 16, rows: 4, rand: 0.6f));
         root.AddChild(Fx.Particles(16, 1.6f, 0f, Vector3.Up, 40f, 0.5f, 1.6f, new Vector3(0f, 0.8f, 0f), 0.05f, 1f,
             Fx.Ramp(new Color(1f, 0.65f, 0.25f, 1f), new Color(1f, 0.3f, 0.05f, 0f)), true));
         // Runs over every emitter added above. Each sits 0.85 up and spawns in a box 0.44 wide,
@@ -85,7 +90,7 @@ static class Status
 
         var map = e?.Map;
         if (map == null) return;
-        var root = Fx.Root(map, e.PositionWorld);
+        var root = Fx.Root(map, e.PositionWorld, 0);
         var col = new Color(0.25f, 0.75f, 0.81f);
 
         // crossing lightning bolts flickering around the body

@@ -1,4 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using Ascent.Entities;
+using Godot;
+using HarmonyLib;
 
 namespace AshEffects;
 
