@@ -202,7 +202,7 @@ public class Jobs
         Play.Game.Frame();
         Assert.False(Play.Emitting(Play.Roots[1]) || Play.Emitting(Play.Roots[2]));
 
-        var s = Api.Standing(map, "arc", new Vector3(3, 0, 3), 1);
+        var s = Api.Standing(map, "heat", new Vector3(3, 0, 3), 1);
         var root = Play.Roots.Last();
         var light = Play.Under<OmniLight3D>(root).Single();
         Play.Game.Frames(3);
