@@ -90,9 +90,8 @@ public class Jobs
     public void ReportLogsTheCountsAndDataAndTheFileLineAddsTheLiveEffects()
     {
         Play.Fresh("spawn Colonist Ann 0 0", "dev 3");
-        var from = File.ReadAllText(Play.Log).Length;
-        Play.Run("dev 5");
-        Assert.Matches(@"  tracers \d+ .* burns \d+, .*; data: 2 tracers, 3 guns, 2 rockets\n$", File.ReadAllText(Play.Log)[from..]);
+        Assert.Matches(@"  tracers \d+ .* burns \d+, .*; data: 2 tracers, 3 guns, 2 rockets\n$",
+            Play.Logged(() => Play.Run("dev 5")));
         Assert.Contains("  live: burn on Ann at (0.0, 0.0, 0.0) for ", Play.Order("report"));
     }
 
@@ -107,9 +106,7 @@ public class Jobs
                      "boom x → ", "unknown: jump", "no Bob", "live: stun on Ann" })
             Assert.Contains("  " + line, logged);
         Assert.Equal(4, Play.Roots.Length);
-        var length = File.ReadAllText(Play.Log).Length;
-        Play.Game.Frames(20);
-        Assert.Equal(length, File.ReadAllText(Play.Log).Length);
+        Assert.Empty(Play.Logged(() => Play.Game.Frames(20)));
     }
 
     [Fact]
@@ -219,9 +216,8 @@ public class Jobs
         Assert.Equal((counts.Item1 + 1, counts.Item2 + 1, counts.Item3 + 1, counts.Item4 + 1, counts.Item5 + 1),
             (Explosions.Count, Status.Burns, Status.Stuns, Works.Bursts, Works.Made));
 
-        var from = File.ReadAllText(Play.Log).Length;
-        Assert.Null(Api.Standing(map, "fog", Vector3.Zero, 1));
-        Assert.Contains("⚠ no standing effect called fog", File.ReadAllText(Play.Log)[from..]);
+        Assert.Contains("⚠ no standing effect called fog",
+            Play.Logged(() => Assert.Null(Api.Standing(map, "fog", Vector3.Zero, 1))));
     }
 
     [Fact]

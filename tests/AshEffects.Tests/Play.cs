@@ -50,14 +50,20 @@ internal static class Play
         foreach (var c in commands) Game.Command(c);
     });
 
-    /// <summary>Lines written to the command file, then frames to its next poll; what was logged.</summary>
-    public static string Order(params string[] lines)
+    /// <summary>What the log gained while the action ran.</summary>
+    public static string Logged(Action act)
     {
         var from = File.ReadAllText(Log).Length;
-        File.WriteAllLines(CommandFile, lines);
-        Game.Frames(10);
+        act();
         return File.ReadAllText(Log)[from..];
     }
+
+    /// <summary>Lines written to the command file, then frames to its next poll; what was logged.</summary>
+    public static string Order(params string[] lines) => Logged(() =>
+    {
+        File.WriteAllLines(CommandFile, lines);
+        Game.Frames(10);
+    });
 
     /// <summary>The effects' roots on the map, oldest first.</summary>
     public static Node3D[] Roots => Under<Node3D>(Game.Map.RenderNode).Where(n => n.Name == "AshEffect").ToArray();
