@@ -106,10 +106,10 @@ static class Status
                 AlbedoTexture = Fx.Tex($"Sprites/{spr}"),
             };
             // Tick picks the arcs by a name starting with Arc, so other quads here would not
-            // flicker.
+            // flicker. Each has its own name, since Godot renames one that a sibling holds.
             root.AddChild(new MeshInstance3D
             {
-                Name = "Arc", Mesh = new QuadMesh { Size = new Vector2(0.9f, 1.6f) }, MaterialOverride = mat,
+                Name = "Arc_" + spr, Mesh = new QuadMesh { Size = new Vector2(0.9f, 1.6f) }, MaterialOverride = mat,
                 Position = new Vector3(0f, 0.9f, 0f), CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
             });
         }

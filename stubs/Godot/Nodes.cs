@@ -20,9 +20,13 @@ public class Node : GodotObject
     private readonly List<Node> _children = new();
     // Held by the scene tree's root only.
     internal SceneTree Tree;
+    private static int _serial;
 
     public void AddChild(Node child)
     {
+        // As in Godot, a name that a sibling already holds gives way to a made-up one with '@'.
+        if (child.Name != "" && _children.Any(c => c.Name == child.Name))
+            child.Name = $"@{child.GetType().Name}@{++_serial}";
         child._parent = this;
         _children.Add(child);
     }

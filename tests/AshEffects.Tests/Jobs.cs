@@ -74,6 +74,7 @@ public class Jobs
         var glow = burn.GetNodeOrNull<OmniLight3D>("Glow");
         var seen = Enumerable.Range(0, 5).Select(_ => { Play.Game.Frame(); return glow.LightEnergy; }).ToList();
         Assert.True(seen.Distinct().Count() > 1);
+        Assert.All(Play.Under<MeshInstance3D>(stun), arc => Assert.NotEqual(new Vector3(0, 0.9f, 0), arc.Position));
         Assert.Equal(new Vector3(3, 0, 4), burn.GlobalPosition);
         Assert.Equal(new Vector3(3, 0, 4), stun.GlobalPosition);
         Play.Run("wait 5");
@@ -116,7 +117,7 @@ public class Jobs
         var (shown, streaked) = (Tracers.Shown, Tracers.Streaked);
         Play.Run("fire Ann SMG 20 0", "fire Ann SMG 20 0", "fire Ann SMG 20 0");
         Assert.Equal((shown + 3, streaked + 1), (Tracers.Shown, Tracers.Streaked));
-        var rounds = Play.Under<MeshInstance3D>(Play.Game.Map.RenderNode).Where(n => n.Name == "Bullet9mm").ToArray();
+        var rounds = Play.Under<MeshInstance3D>(Play.Game.Map.RenderNode).Where(n => n.Name != "Ann").ToArray();
         var streaks = rounds.Select(r => Play.Under<Node3D>(r)
             .SingleOrDefault(n => n.GetType() == typeof(Node3D) && n.Name == "")).ToArray();
         Assert.Equal(new[] { false, false, true }, streaks.Select(s => s != null));

@@ -65,8 +65,9 @@ internal static class Play
         Game.Frames(10);
     });
 
-    /// <summary>The effects' roots on the map, oldest first.</summary>
-    public static Node3D[] Roots => Under<Node3D>(Game.Map.RenderNode).Where(n => n.Name == "AshEffect").ToArray();
+    /// <summary>The effects' roots on the map, oldest first; Godot renames each beside another "AshEffect".</summary>
+    public static Node3D[] Roots => Under<Node3D>(Game.Map.RenderNode)
+        .Where(n => n.Name == "AshEffect" || n.Name.StartsWith("@Node3D@")).ToArray();
 
     public static T[] Under<T>(Node n) => n.GetChildren().OfType<T>().ToArray();
 
