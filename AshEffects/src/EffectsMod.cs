@@ -17,9 +17,9 @@ public sealed class EffectsMod : IRenriMexModContext
     /// File errors are swallowed so logging never throws into a tick callback; the print to the
     /// console still happens.
     /// </summary>
-    internal static void W(string s)
+    internal static void Log(string s)
     {
-        try { System.IO.File.AppendAllText(Out, System.DateTime.Now.ToString("HH:mm:ss") + "  " + s + "\n"); }
+        try { System.IO.File.AppendAllText(LogFile, System.DateTime.Now.ToString("HH:mm:ss") + "  " + s + "\n"); }
         catch { }
         GD.Print("[Effects] " + s);
     }
@@ -31,31 +31,31 @@ public sealed class EffectsMod : IRenriMexModContext
             new Harmony("renrimex.effects").PatchAll(Assembly.GetExecutingAssembly());
             // Status and Works share one try, so a throw in Status.Tick skips Works.Tick for that
             // tick. Flames has its own callback so a failure there never stops the others.
-            ctx.ScheduleEvery(1, () => { try { Status.Tick(); Works.Tick(); } catch (System.Exception e) { W("⚠ status: " + e.Message); } });
-            ctx.ScheduleEvery(1, () => { try { Flames.Tick(); } catch (System.Exception e) { W("⚠ flames: " + e.Message); } });
+            ctx.ScheduleEvery(1, () => { try { Status.Tick(); Works.Tick(); } catch (System.Exception e) { Log("⚠ status: " + e.Message); } });
+            ctx.ScheduleEvery(1, () => { try { Flames.Tick(); } catch (System.Exception e) { Log("⚠ flames: " + e.Message); } });
             // The command file is polled less often than the effects tick.
             ctx.ScheduleEvery(10, Poll);
 
             // The blast is set off to one side rather than on the colonist.
-            ctx.AddDevCommand("Effects", "Explosion beside the first colonist (R-620 size)", () => Near(c =>
+            ctx.AddDevCommand("Effects", "Explosion beside the first colonist (R-620 size)", () => OnFirstColonist(c =>
                 Explosions.At(c.Map, c.PositionWorld + new Vector3(6, 0, 0), 4f)));
-            ctx.AddDevCommand("Effects", "Big explosion beside the first colonist (R-760 size)", () => Near(c =>
+            ctx.AddDevCommand("Effects", "Big explosion beside the first colonist (R-760 size)", () => OnFirstColonist(c =>
                 Explosions.At(c.Map, c.PositionWorld + new Vector3(7, 0, 0), 5f)));
-            ctx.AddDevCommand("Effects", "Set the first colonist burning (10 s)", () => Near(c => Status.Burn(c, 10)));
-            ctx.AddDevCommand("Effects", "Stun the first colonist (5 s)", () => Near(c => Status.Stun(c, 5)));
-            ctx.AddDevCommand("Effects", "Report", () => W(Report()));
-            W("ready: tracers, muzzle flashes, rockets, explosions, burning, stun");
+            ctx.AddDevCommand("Effects", "Set the first colonist burning (10 s)", () => OnFirstColonist(c => Status.Burn(c, 10)));
+            ctx.AddDevCommand("Effects", "Stun the first colonist (5 s)", () => OnFirstColonist(c => Status.Stun(c, 5)));
+            ctx.AddDevCommand("Effects", "Report", () => Log(Report()));
+            Log("ready: tracers, muzzle flashes, rockets, explosions, burning, stun");
         }
-        catch (System.Exception e) { W("⚠ init failed: " + e); }
+        catch (System.Exception e) { Log("⚠ init failed: " + e); }
     }
 
-    private static void Near(System.Action<Ascent.Entities.Human> act)
+    private static void OnFirstColonist(System.Action<Ascent.Entities.Human> act)
     {
         // The first spawned human of the player's faction. A missing world or map gives null and
         // only a log line.
         var c = World.Active?.ActiveMap?.GetSpawnedEntities<Ascent.Entities.Human>()
             .FirstOrDefault(h => h.Faction?.IsPlayer == true);
-        if (c == null) { W("no colonist on this map"); return; }
+        if (c == null) { Log("no colonist on this map"); return; }
         act(c);
     }
 
@@ -67,29 +67,29 @@ public sealed class EffectsMod : IRenriMexModContext
         $"data: {Database<EffectsTracerDec>.List.Length} tracers, {Database<EffectsGunDec>.List.Length} guns, " +
         $"{Database<EffectsRocketDec>.List.Length} rockets";
 
-    private static readonly string Trigger = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "renrimex_effects.txt");
-    private static readonly string Out = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "renrimex_effects.log");
+    private static readonly string CommandFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "renrimex_effects.txt");
+    private static readonly string LogFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "renrimex_effects.log");
 
     private static void Poll()
     {
         try
         {
-            if (!System.IO.File.Exists(Trigger)) return;
-            var lines = System.IO.File.ReadAllLines(Trigger);
+            if (!System.IO.File.Exists(CommandFile)) return;
+            var lines = System.IO.File.ReadAllLines(CommandFile);
             // Deleted straight after reading so each command runs once. If there is no map, its
             // lines are logged and dropped, not kept for later.
-            System.IO.File.Delete(Trigger);
+            System.IO.File.Delete(CommandFile);
             var map = World.Active?.ActiveMap;
             foreach (var line in lines)
             {
                 var a = line.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
                 if (a.Length == 0) continue;
-                if (map == null) { W("no map: " + line); continue; }
+                if (map == null) { Log("no map: " + line); continue; }
                 // A failing line is logged and the remaining lines still run.
-                try { Run(map, a); } catch (System.Exception e) { W(line + " → " + e.Message); }
+                try { Run(map, a); } catch (System.Exception e) { Log(line + " → " + e.Message); }
             }
         }
-        catch (System.Exception e) { W("poll: " + e.Message); }
+        catch (System.Exception e) { Log("poll: " + e.Message); }
     }
 
     /// <summary>
@@ -113,24 +113,24 @@ public sealed class EffectsMod : IRenriMexModContext
                 // 12 while the blast stays at 12.7.
                 var at = new Vector3(x, map.GetTerrainHeightAtPosition((int)x, (int)z) * 3f, z);
                 Explosions.At(map, at, n(3, 4));
-                W($"boom {x},{z} r{n(3, 4)}");
+                Log($"boom {x},{z} r{n(3, 4)}");
                 break;
             }
-            case "burn": { var c = h(1); if (c != null) { Status.Burn(c, n(2, 10)); W($"burn {a[1]}"); } else W("no " + a[1]); break; }
-            case "stun": { var c = h(1); if (c != null) { Status.Stun(c, n(2, 5)); W($"stun {a[1]}"); } else W("no " + a[1]); break; }
+            case "burn": { var c = h(1); if (c != null) { Status.Burn(c, n(2, 10)); Log($"burn {a[1]}"); } else Log("no " + a[1]); break; }
+            case "stun": { var c = h(1); if (c != null) { Status.Stun(c, n(2, 5)); Log($"stun {a[1]}"); } else Log("no " + a[1]); break; }
             // Logs the stop even when no one matched the name.
-            case "stop": { var c = h(1); if (c != null) Status.Stop(c); W($"stop {a[1]}"); break; }
-            case "report": W(Report()); W("live: " + Status.Dump()); break;
+            case "stop": { var c = h(1); if (c != null) Status.Stop(c); Log($"stop {a[1]}"); break; }
+            case "report": Log(Report()); Log("live: " + Status.Dump()); break;
             case "sparks":
             {
                 float x = n(1, 0), z = n(2, 0);
                 // Argument 3 lifts the sparks above the ground (default 1), argument 4 scales them
                 // (default 1).
                 Works.Sparks(map, new Vector3(x, map.GetTerrainHeightAtPosition((int)x, (int)z) * 3f + n(3, 1f), z), n(4, 1f));
-                W($"sparks {x},{z}");
+                Log($"sparks {x},{z}");
                 break;
             }
-            default: W("unknown: " + a[0]); break;
+            default: Log("unknown: " + a[0]); break;
         }
     }
 }

@@ -62,7 +62,7 @@ internal static class Flames
             root.AddChild(new OmniLight3D { Name = "Glow", LightColor = Fx.Hex(d.Light, 1f), LightEnergy = d.LightEnergy,
                 OmniRange = d.LightRange, Position = new Vector3(0, k, 0) });
         Fx.Manage(map, root);
-        EffectsMod.W($"flame on {d.Entity} at {root.GlobalPosition} " +
+        EffectsMod.Log($"flame on {d.Entity} at {root.GlobalPosition} " +
             $"(the piece at {e.PositionWorld}, mesh offset {e.Dec.MeshOffset}, " +
             $"turned {Mathf.RadToDeg(e.Rotation.Y):0}°, offset {d.Offset})");
         return root;
@@ -92,7 +92,7 @@ internal static class Flames
             root.AddChild(new OmniLight3D { Name = "Glow", LightColor = Fx.Hex(d.Light, 1f), LightEnergy = d.LightEnergy,
                 OmniRange = d.LightRange, Position = new Vector3(0, k, 0) });
         Fx.Manage(map, root);
-        EffectsMod.W($"ember on {d.Entity} at {root.GlobalPosition}");
+        EffectsMod.Log($"ember on {d.Entity} at {root.GlobalPosition}");
         return root;
     }
 }

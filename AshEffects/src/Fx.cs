@@ -56,7 +56,7 @@ internal static class Fx
         // Reuse mode lets Godot's own resource cache return an already loaded texture.
         t = ResourceLoader.Load<Texture2D>("res://renrimex.effects/" + rel + ".png",
             cacheMode: ResourceLoader.CacheMode.Reuse);
-        if (t == null) EffectsMod.W("⚠ texture missing: " + rel);
+        if (t == null) EffectsMod.Log("⚠ texture missing: " + rel);
         return Cache[rel] = t;
     }
 

@@ -54,7 +54,7 @@ internal static class Muzzle
                 var muzzle = shooter.Renderer.GetWeaponMuzzle();
                 Muzzle.Flash(shooter, muzzle.Origin, size);
             }
-            catch (Exception e) { EffectsMod.W("⚠ muzzle: " + e.Message); }
+            catch (Exception e) { EffectsMod.Log("⚠ muzzle: " + e.Message); }
         }
     }
 

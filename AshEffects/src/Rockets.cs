@@ -53,7 +53,7 @@ internal static class Rockets
                 if (d == null || __instance.Renderer is not MeshRenderer r) return;
                 Launch(__instance, r, d, launcher is Weapon);
             }
-            catch (Exception e) { EffectsMod.W("⚠ rocket launch: " + e.Message); }
+            catch (Exception e) { EffectsMod.Log("⚠ rocket launch: " + e.Message); }
         }
     }
 
@@ -145,7 +145,7 @@ internal static class Rockets
         {
             if (!Trail.ContainsKey(__instance)) return;
             try { Fly(__instance, __state, deltaTime); }
-            catch (Exception e) { EffectsMod.W("⚠ rocket: " + e.Message); }
+            catch (Exception e) { EffectsMod.Log("⚠ rocket: " + e.Message); }
         }
     }
 
@@ -194,7 +194,7 @@ internal static class Rockets
         {
             rd?.Sound?.PlayAt(at);
         }
-        catch (Exception e) { EffectsMod.W("⚠ explosion sound: " + e.Message); }
+        catch (Exception e) { EffectsMod.Log("⚠ explosion sound: " + e.Message); }
         Bursts++;
     }
 }

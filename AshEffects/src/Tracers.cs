@@ -224,7 +224,7 @@ static class Tracers
                 // Only mesh-rendered rounds get a tracer.
                 if (t != null && __instance.Renderer is MeshRenderer r) Tracer(__instance, r, t);
             }
-            catch (Exception ex) { EffectsMod.W("⚠ tracer: " + ex.Message); }
+            catch (Exception ex) { EffectsMod.Log("⚠ tracer: " + ex.Message); }
         }
     }
 

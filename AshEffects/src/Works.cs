@@ -115,7 +115,7 @@ namespace AshEffects
 			default:
 				// An unknown kind frees its root at once and returns null, as a missing RenderNode
 				// does, so callers must handle null.
-				EffectsMod.W("⚠ no standing effect called " + kind);
+				EffectsMod.Log("⚠ no standing effect called " + kind);
 				h.QueueFree();
 				return null;
 			}
