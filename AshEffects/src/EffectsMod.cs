@@ -93,40 +93,40 @@ public sealed class EffectsMod : IRenriMexModContext
     }
 
     /// <summary>
-    /// a[0] is the command. n(i, d) parses with the invariant culture, so "2.5" is read the same
-    /// everywhere; a missing argument gives d, a malformed one throws and Poll logs it. h(i)
-    /// matches ShortNameOrLabel ignoring case; with no name given, a[i] throws and is logged the
-    /// same way.
+    /// a[0] is the command. Number(i, d) parses with the invariant culture, so "2.5" is read the
+    /// same everywhere; a missing argument gives d, a malformed one throws and Poll logs it.
+    /// Colonist(i) matches ShortNameOrLabel ignoring case; with no name given, a[i] throws and is
+    /// logged the same way.
     /// </summary>
     private static void Run(Ascent.Maps.Map map, string[] a)
     {
-        float n(int i, float d) => a.Length > i
+        float Number(int i, float d) => a.Length > i
             ? float.Parse(a[i], System.Globalization.CultureInfo.InvariantCulture) : d;
-        Ascent.Entities.Human h(int i) => map.GetSpawnedEntities<Ascent.Entities.Human>()
+        Ascent.Entities.Human Colonist(int i) => map.GetSpawnedEntities<Ascent.Entities.Human>()
             .FirstOrDefault(x => string.Equals(x.ShortNameOrLabel, a[i], System.StringComparison.OrdinalIgnoreCase));
         switch (a[0])
         {
             case "boom":
             {
-                float x = n(1, 0), z = n(2, 0);
+                float x = Number(1, 0), z = Number(2, 0);
                 // Coordinates are cast to int for the height lookup, so x 12.7 reads the height at
                 // 12 while the blast stays at 12.7.
                 var at = new Vector3(x, map.GetTerrainHeightAtPosition((int)x, (int)z) * 3f, z);
-                Explosions.At(map, at, n(3, 4));
-                Log($"boom {x},{z} r{n(3, 4)}");
+                Explosions.At(map, at, Number(3, 4));
+                Log($"boom {x},{z} r{Number(3, 4)}");
                 break;
             }
-            case "burn": { var c = h(1); if (c != null) { Status.Burn(c, n(2, 10)); Log($"burn {a[1]}"); } else Log("no " + a[1]); break; }
-            case "stun": { var c = h(1); if (c != null) { Status.Stun(c, n(2, 5)); Log($"stun {a[1]}"); } else Log("no " + a[1]); break; }
+            case "burn": { var c = Colonist(1); if (c != null) { Status.Burn(c, Number(2, 10)); Log($"burn {a[1]}"); } else Log("no " + a[1]); break; }
+            case "stun": { var c = Colonist(1); if (c != null) { Status.Stun(c, Number(2, 5)); Log($"stun {a[1]}"); } else Log("no " + a[1]); break; }
             // Logs the stop even when no one matched the name.
-            case "stop": { var c = h(1); if (c != null) Status.Stop(c); Log($"stop {a[1]}"); break; }
+            case "stop": { var c = Colonist(1); if (c != null) Status.Stop(c); Log($"stop {a[1]}"); break; }
             case "report": Log(Report()); Log("live: " + Status.Dump()); break;
             case "sparks":
             {
-                float x = n(1, 0), z = n(2, 0);
+                float x = Number(1, 0), z = Number(2, 0);
                 // Argument 3 lifts the sparks above the ground (default 1), argument 4 scales them
                 // (default 1).
-                Works.Sparks(map, new Vector3(x, map.GetTerrainHeightAtPosition((int)x, (int)z) * 3f + n(3, 1f), z), n(4, 1f));
+                Works.Sparks(map, new Vector3(x, map.GetTerrainHeightAtPosition((int)x, (int)z) * 3f + Number(3, 1f), z), Number(4, 1f));
                 Log($"sparks {x},{z}");
                 break;
             }
