@@ -17,17 +17,17 @@ namespace AshEffects
 			// The scale is clamped to 0.2–4, and particle counts are truncated to whole numbers.
 			// At 0.2, the burst gets (int)6.8 = 6 and the heat gets (int)1.6 = 1.
 			float g = Mathf.Clamp(scale, 0.2f, 4f);
-			Node3D h = Fx.Root(map, at, 2.5f);
-			h.AddChild(Fx.Particles(2, 0.12f, 1f, Vector3.Up, 0f, 0f, 0f, Vector3.Zero, 0.9f * g, 0.6f,
+			Node3D root = Fx.Root(map, at, 2.5f);
+			root.AddChild(Fx.Particles(2, 0.12f, 1f, Vector3.Up, 0f, 0f, 0f, Vector3.Zero, 0.9f * g, 0.6f,
 				Fx.Ramp(new Color(1f, 0.95f, 0.8f, 0.9f), new Color(1f, 0.6f, 0.2f, 0f)), true, "Sprites/light_01", 1, 1, -1f, 0f, false, 1f, 1f, true));
 			var burst = Fx.Particles((int)(34f * g), 0.7f, 1f, Vector3.Up, 80f, 1.5f * g, 5.5f * g,
 			   new Vector3(0, -9f, 0), 0.05f, 1f, Fx.Ramp(
 					new Color(1f, 0.9f, 0.6f, 1f), new Color(1f, 0.45f, 0.08f, 0.9f), new Color(0.8f, 0.2f, 0.02f, 0f)), true, null, 1, 1, -1f, 0f, false, 1f, 1f, true);
-			h.AddChild(burst);
+			root.AddChild(burst);
 			var heat = Fx.Particles((int)(8f * g), 1.1f, 1f, Vector3.Up, 60f, 0.8f * g, 2.5f * g, new Vector3(0f, -6f, 0f), 0.08f, 1f, Fx.Ramp(new Color(1f, 0.7f, 0.3f, 1f), new Color(0.9f, 0.25f, 0.03f, 0f)), true, null, 1, 1, -1f, 0f, false, 1f, 1f, true);
-			h.AddChild(heat);
-			Fx.Manage(map, h);
-			Fx.Flash(h, new Color(1f, 0.7f, 0.35f, 1f), 3.5f * g, 4f * g, 0.18f, Vector3.Zero);
+			root.AddChild(heat);
+			Fx.Manage(map, root);
+			Fx.Flash(root, new Color(1f, 0.7f, 0.35f, 1f), 3.5f * g, 4f * g, 0.18f, Vector3.Zero);
 			Bursts++;
 		}
 
@@ -37,30 +37,30 @@ namespace AshEffects
 		{
 			if (map?.RenderNode == null) return null;
 			float g = Mathf.Clamp(scale, 0.2f, 4f);
-			Node3D h = Fx.Root(map, at, 0f);
-			Standing s = new Standing { Root = h, Kind = kind };
+			Node3D root = Fx.Root(map, at, 0f);
+			Standing s = new Standing { Root = root, Kind = kind };
 
 			switch (kind)
 			{
 			case "smoke":
 				// Rising smoke and a low flame through it.
-				h.AddChild(Fx.Particles(22, 6f, 0f, Vector3.Up, 12f, 0.7f, 1.3f,
+				root.AddChild(Fx.Particles(22, 6f, 0f, Vector3.Up, 12f, 0.7f, 1.3f,
 					new Vector3(0.25f, 0.5f, 0f), 1.5f * g, 0.25f, Fx.Ramp(
 						new Color(0.16f, 0.15f, 0.14f, 0f), new Color(0.2f, 0.19f, 0.18f, 0.5f),
 						new Color(0.34f, 0.33f, 0.32f, 0.28f), new Color(0.45f, 0.45f, 0.45f, 0f)),
 					false, "Flipbooks/WispySmoke_8x8", 8, 8, 0.25f, 0f, true, 0.7f, 1.3f));
-				h.AddChild(Fx.Particles(6, 1.6f, 0f, Vector3.Up, 25f, 0.6f, 1.4f,
+				root.AddChild(Fx.Particles(6, 1.6f, 0f, Vector3.Up, 25f, 0.6f, 1.4f,
 					new Vector3(0f, 0.5f, 0f), 0.05f, 1f, Fx.Ramp(new Color(1f, 0.6f, 0.2f, 1f), new Color(1f, 0.3f, 0.05f, 0f)), true));
 				break;
 
 			case "pour":
 				// A fast pour of sparks down through it and heat coming off it.
-				h.AddChild(Fx.Particles(16, 0.4f, 0f, Vector3.Up, 30f, 0.5f * g, 1.3f * g,
+				root.AddChild(Fx.Particles(16, 0.4f, 0f, Vector3.Up, 30f, 0.5f * g, 1.3f * g,
 					new Vector3(0f, -7f, 0f), 0.04f, 1f, Fx.Ramp(
 						new Color(1f, 0.9f, 0.55f, 1f), new Color(1f, 0.45f, 0.08f, 0.9f), new Color(0.7f, 0.15f, 0.02f, 0f)), true));
-				h.AddChild(Fx.Particles(3, 0.5f, 0f, Vector3.Up, 10f, 0.05f, 0.2f, Vector3.Zero, 0.55f * g, 0.8f,
+				root.AddChild(Fx.Particles(3, 0.5f, 0f, Vector3.Up, 10f, 0.05f, 0.2f, Vector3.Zero, 0.55f * g, 0.8f,
 					Fx.Ramp(new Color(1f, 0.75f, 0.4f, 0.5f), new Color(1f, 0.45f, 0.12f, 0f)), true, "Sprites/light_01"));
-				h.AddChild(Fx.Particles(5, 2.2f, 0f, Vector3.Up, 20f, 0.3f, 0.7f,
+				root.AddChild(Fx.Particles(5, 2.2f, 0f, Vector3.Up, 20f, 0.3f, 0.7f,
 					new Vector3(0f, 0.4f, 0f), 0.6f * g, 0.4f, Fx.Ramp(new Color(0.3f, 0.28f, 0.26f, 0f), new Color(0.3f, 0.28f, 0.26f, 0.3f), new Color(0.45f, 0.45f, 0.45f, 0f)),
 					false, "Flipbooks/DiscSmoke_16x4", 16, 4, 0.5f, 0f));
 				s.Light = new OmniLight3D { LightColor = new Color(1f, 0.55f, 0.2f, 1f), OmniRange = 4.5f * g, ShadowEnabled = false, LightEnergy = 0f };
@@ -70,12 +70,12 @@ namespace AshEffects
 
 			case "heat":
 				// A low glow and a bed of sparks spread flat under a bench.
-				h.AddChild(Fx.Particles(4, 1.1f, 0f, Vector3.Up, 10f, 0.02f, 0.08f, Vector3.Zero, 0.55f * g, 0.85f,
+				root.AddChild(Fx.Particles(4, 1.1f, 0f, Vector3.Up, 10f, 0.02f, 0.08f, Vector3.Zero, 0.55f * g, 0.85f,
 					Fx.Ramp(new Color(1f, 0.6f, 0.2f, 0f), new Color(1f, 0.62f, 0.22f, 0.5f), new Color(1f, 0.4f, 0.1f, 0f)), true, "Sprites/light_01", 1, 1, -1f, 0f, false, 0.7f, 1.2f));
-				h.AddChild(Fx.Particles(12, 1.3f, 0f, Vector3.Up, 30f, 0.15f, 0.55f,
+				root.AddChild(Fx.Particles(12, 1.3f, 0f, Vector3.Up, 30f, 0.15f, 0.55f,
 					new Vector3(0f, 0.35f, 0f), 0.03f, 1f, Fx.Ramp(new Color(1f, 0.75f, 0.35f, 1f), new Color(1f, 0.4f, 0.08f, 0.9f), new Color(0.8f, 0.2f, 0.03f, 0f)), true));
 				// The emitters follow the bench: a flat wide box for each one.
-				foreach (var node in h.GetChildren())
+				foreach (var node in root.GetChildren())
 				{
 					if (node is GpuParticles3D em && em.ProcessMaterial is ParticleProcessMaterial pm)
 					{
@@ -91,22 +91,22 @@ namespace AshEffects
 
 			case "flue":
 				// A big stack of dark rising smoke.
-				h.AddChild(Fx.Particles(16, 4f, 0f, Vector3.Up, 12f, 0.7f, 1.3f,
+				root.AddChild(Fx.Particles(16, 4f, 0f, Vector3.Up, 12f, 0.7f, 1.3f,
 					new Vector3(0.2f, 0.45f, 0f), 0.95f * g, 0.3f, Fx.Ramp(
 						new Color(0.07f, 0.065f, 0.06f, 0f), new Color(0.08f, 0.075f, 0.07f, 0.62f),
 						new Color(0.15f, 0.145f, 0.14f, 0.35f), new Color(0.25f, 0.25f, 0.25f, 0f)),
 					false, "Flipbooks/WispySmoke_8x8", 8, 8, 0.3f, 0f, true, 0.7f, 1.25f));
 				// A few flames at its foot.
-				h.AddChild(Fx.Particles(4, 1.2f, 0f, Vector3.Up, 18f, 0.8f, 1.8f,
+				root.AddChild(Fx.Particles(4, 1.2f, 0f, Vector3.Up, 18f, 0.8f, 1.8f,
 					new Vector3(0f, 0.5f, 0f), 0.035f, 1f, Fx.Ramp(new Color(1f, 0.7f, 0.3f, 1f), new Color(1f, 0.35f, 0.06f, 0f)), true));
 				break;
 
 			case "arc":
 				// Blue-white sparks thrown every way, a flare and a flickering cold light.
-				h.AddChild(Fx.Particles(18, 0.4f, 0f, Vector3.Up, 180f, 1.2f * g, 3.5f * g,
+				root.AddChild(Fx.Particles(18, 0.4f, 0f, Vector3.Up, 180f, 1.2f * g, 3.5f * g,
 					new Vector3(0f, -5f, 0f), 0.04f, 1f, Fx.Ramp(
 						new Color(0.9f, 0.97f, 1f, 1f), new Color(0.55f, 0.8f, 1f, 0.9f), new Color(1f, 0.6f, 0.2f, 0f)), true));
-				h.AddChild(Fx.Particles(2, 0.1f, 0f, Vector3.Up, 0f, 0f, 0f, Vector3.Zero, 0.7f * g, 0.7f,
+				root.AddChild(Fx.Particles(2, 0.1f, 0f, Vector3.Up, 0f, 0f, 0f, Vector3.Zero, 0.7f * g, 0.7f,
 					Fx.Ramp(new Color(0.8f, 0.92f, 1f, 0.75f), new Color(0.5f, 0.75f, 1f, 0f)), true, "Sprites/flare_01"));
 				s.Light = new OmniLight3D { LightColor = new Color(0.62f, 0.82f, 1f, 1f), OmniRange = 6f * g, ShadowEnabled = false, LightEnergy = 0f };
 				s.Energy = 3.5f; s.Jitter = 3.2f;
@@ -116,19 +116,19 @@ namespace AshEffects
 				// An unknown kind frees its root at once and returns null, as a missing RenderNode
 				// does, so callers must handle null.
 				EffectsMod.Log("⚠ no standing effect called " + kind);
-				h.QueueFree();
+				root.QueueFree();
 				return null;
 			}
 
 			// Only pour, heat and arc have a light. Smoke and flue have none, and Tick skips them.
-			if (s.Light != null) h.AddChild(s.Light);
-			foreach (var node in h.GetChildren())
+			if (s.Light != null) root.AddChild(s.Light);
+			foreach (var node in root.GetChildren())
 			{
 				// Every standing effect starts switched off. Its emitters are stopped here, its
 				// light energy is 0, and On is false, so nothing shows until Set(s, true).
 				if (node is GpuParticles3D em) em.Emitting = false;
 			}
-			Fx.Manage(map, h);
+			Fx.Manage(map, root);
 			Live.Add(s);
 			Made++;
 			return s;
