@@ -69,11 +69,11 @@ namespace RenriMex.NativeKit
             var list = names.Count == 1
                 ? names[0]
                 : string.Join(", ", names.Take(names.Count - 1)) + " and " + names[names.Count - 1];
-            var pair = names.Count == 1 ? "needs" : "need";
+            var verb = names.Count == 1 ? "needs" : "need";
             var them = names.Count == 1 ? "it is" : "they are";
             return (
                 "RenriMex Mod Loader required",
-                $"{list} {pair} the RenriMex Mod Loader, which is not running, so {them} off for this session.\n\n"
+                $"{list} {verb} the RenriMex Mod Loader, which is not running, so {them} off for this session.\n\n"
                 + "Install it with the RenriMex Hub from loader-hub.example. After a game update, open the Hub to re-apply it.");
         }
 
