@@ -216,7 +216,7 @@ internal static class Fx
             Size = new Vector3(size, 3f, size),
             Modulate = tint,
             AlbedoMix = 1f,
-            RotationDegrees = new Vector3(0, (float)GD.RandRange(0, 360), 0),
+            RotationDegrees = new Vector3(0, GD.RandRange(0, 360), 0),
         };
         map.RenderNode.AddChild(d);
         d.GlobalPosition = at;

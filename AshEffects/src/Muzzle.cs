@@ -19,7 +19,7 @@ internal static class Muzzle
     /// <summary>
     /// Fallback size by animation type: pistols 0.32, foregrip 0.38, anything else or no type 0.46.
     /// </summary>
-    static float Default(WeaponDec d) => ((Dec.Dec)d.AnimationType)?.DecName switch
+    static float Default(WeaponDec d) => d.AnimationType?.DecName switch
     {
         "Pistol" => 0.32f,
         "Foregrip" => 0.38f,

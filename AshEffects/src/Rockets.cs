@@ -25,11 +25,11 @@ internal static class Rockets
     {
         // Built once on first lookup. ToDictionary throws if two decs name the same projectile.
         _decs ??= Dec.Database<EffectsRocketDec>.List.Where(d => d.Projectile != null)
-            .ToDictionary(d => d.Projectile, d => d);
+            .ToDictionary(d => d.Projectile);
         return projectile != null && _decs.TryGetValue(projectile, out var d) ? d : null;
     }
 
-    static readonly AccessTools.FieldRef<Projectile, Godot.Vector3> Velocity =
+    static readonly AccessTools.FieldRef<Projectile, Vector3> Velocity =
         AccessTools.FieldRefAccess<Projectile, Vector3>("velocity");
 
     // Smoke wake per rocket in flight, and rockets already detonated. A landing shows as the
@@ -73,8 +73,7 @@ internal static class Rockets
         node.AddChild(exhaust);
 
         // A light at the nozzle sells the rocket as a jet rather than a thrown shell.
-        var mi = node;
-        mi.AddChild(new OmniLight3D
+        node.AddChild(new OmniLight3D
         {
             LightColor = new Color(1, .6f, .3f), LightEnergy = 1.2f, OmniRange = 4f,
             Position = new Vector3(0, 0, d.Nozzle - 0.3f),

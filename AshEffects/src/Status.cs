@@ -196,7 +196,7 @@ static class Status
                     // Each arc shows on about 55% of rolls, so at times none is visible.
                     arc.Visible = GD.Randf() < 0.55f;
                     // The int overload gives whole degrees from -35 to 35.
-                    arc.RotationDegrees = new Vector3(0f, 0f, (float)GD.RandRange(-35, 35));
+                    arc.RotationDegrees = new Vector3(0f, 0f, GD.RandRange(-35, 35));
                     arc.Position = new Vector3((float)GD.RandRange(-0.25, 0.25), (float)GD.RandRange(0.6, 1.2),
                         (float)GD.RandRange(-0.25, 0.25));
                 }
